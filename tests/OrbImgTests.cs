@@ -17,10 +17,6 @@ public class OrbImgTests : IDisposable {
     try { int rc = OrbImgMain.Main(a); saida = sw.ToString().Trim(); return rc; } finally { Console.SetOut(antes); }
   }
 
-  private static int Rodar(out string saida, string cmd, string e, string s, int w, int h, int clima = 1) {
-    return Rodar(out saida, cmd, e, s, w.ToString(), h.ToString(), clima.ToString());
-  }
-
   // Draws a w×h PNG whose pixel colour is cor(x, y).
   private string Desenhar(string nome, int w, int h, Func<int, int, Color> cor) {
     using (Bitmap b = new Bitmap(w, h, PixelFormat.Format32bppArgb)) {
@@ -41,7 +37,7 @@ public class OrbImgTests : IDisposable {
   public void AcabarPoeCeuOndeHaTransparencia() {
     string e = Desenhar("frame.png", 64, 64, (x, y) => x < 32 ? Color.FromArgb(255, 200, 20, 20) : Color.FromArgb(0, 0, 0, 0));
     string s;
-    Assert.Equal(0, Rodar(out s, "acabar", e, P("ceu.png"), 32, 16));
+    Assert.Equal(0, Rodar(out s, "acabar", e, P("ceu.png"), "32", "16", "1"));
     Assert.Equal("ok", s);
     using (Bitmap b = new Bitmap(P("ceu.png"))) {
       Assert.Equal(ImageFormat.Png, b.RawFormat);
@@ -57,14 +53,14 @@ public class OrbImgTests : IDisposable {
     string s;
     string e = Desenhar("meio.png", 40, 40, (x, y) => x < 20 ? Color.FromArgb(255, 0, 0, 0) : Color.FromArgb(0, 0, 0, 0));
     // clima fora de 1-4: céu branco; .jpg dá JPEG
-    Assert.Equal(0, Rodar(out s, "acabar", e, P("branco.JPG"), 40, 40, 9));
+    Assert.Equal(0, Rodar(out s, "acabar", e, P("branco.JPG"), "40", "40", "9"));
     using (Bitmap b = new Bitmap(P("branco.JPG"))) { Assert.Equal(ImageFormat.Jpeg, b.RawFormat); Perto(255, 255, 255, b.GetPixel(30, 20), 4); }
     // clima 2 tem três chaves: t = 33/40 = 0,825 fica no meio do segundo trecho
-    Assert.Equal(0, Rodar(out s, "acabar", e, P("c2.png"), 40, 40, 2));
+    Assert.Equal(0, Rodar(out s, "acabar", e, P("c2.png"), "40", "40", "2"));
     Perto(232, 193, 152, Pixel(P("c2.png"), 30, 33), 3);
     // 97% ou mais transparente: o alfa não conta e as cores do frame ficam
     e = Desenhar("quase.png", 40, 40, (x, y) => x == 0 && y == 0 ? Color.FromArgb(255, 10, 200, 30) : Color.FromArgb(100, 10, 200, 30));
-    Assert.Equal(0, Rodar(out s, "acabar", e, P("proprio.png"), 40, 40, 1));
+    Assert.Equal(0, Rodar(out s, "acabar", e, P("proprio.png"), "40", "40", "1"));
     Perto(10, 200, 30, Pixel(P("proprio.png"), 20, 20), 3);
   }
 
