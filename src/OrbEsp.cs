@@ -1,5 +1,5 @@
 using System; using System.Runtime.InteropServices; using System.IO;
-using System.Drawing; using System.Drawing.Imaging; using System.Drawing.Drawing2D; using System.Drawing.Imaging;
+using System.Drawing; using System.Drawing.Imaging; using System.Drawing.Drawing2D;
 
 // OrbEsp: pinta pixels de cor pura (vermelho/verde/azul) com reflexos laterais ditados por uma máscara.
 // Contrato:
