@@ -53,15 +53,15 @@ public static class OrbAcabar {
           int idx = y * sw + x;
           int p = px[idx];
           int a = comAlfa ? ((p >> 24) & 0xFF) : 255;
-          int pr = (p >> 16) & 0xFF, pg2 = (p >> 8) & 0xFF, pb = p & 0xFF;
+          int pr = (p >> 16) & 0xFF, pg = (p >> 8) & 0xFF, pb = p & 0xFF;
           // Blend over the sky as frame*a + sky*(1-a); at a=128 the result is about half and half.
           if (a < 255) {
             double f = a / 255.0;
             pr = (int)(pr * f + r * (1 - f));
-            pg2 = (int)(pg2 * f + g * (1 - f));
+            pg = (int)(pg * f + g * (1 - f));
             pb = (int)(pb * f + b * (1 - f));
           }
-          px[idx] = unchecked((int)0xFF000000) | (pr << 16) | (pg2 << 8) | pb;
+          px[idx] = unchecked((int)0xFF000000) | (pr << 16) | (pg << 8) | pb;
         }
       }
 

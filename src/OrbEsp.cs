@@ -39,13 +39,13 @@ public static class OrbEsp {
       for (int x = 0; x < fw; x++) {
         int idx = y * fw + x;
         int mp = mpx[idx];
-        int mr = (mp >> 16) & 0xFF, mg = (mp >> 8) & 0xFF, mb2 = mp & 0xFF;
+        int mr = (mp >> 16) & 0xFF, mg = (mp >> 8) & 0xFF, mb = mp & 0xFF;
         int canal = -1;
         // A pure-colour test: one channel above 128 and both others below 90. Mixed or dark mask
         // colours match no channel.
-        if (mr > 128 && mg < 90 && mb2 < 90) canal = 0;
-        else if (mg > 128 && mr < 90 && mb2 < 90) canal = 1;
-        else if (mb2 > 128 && mr < 90 && mg < 90) canal = 2;
+        if (mr > 128 && mg < 90 && mb < 90) canal = 0;
+        else if (mg > 128 && mr < 90 && mb < 90) canal = 1;
+        else if (mb > 128 && mr < 90 && mg < 90) canal = 2;
         // This also covers fewer than three paths, which leaves refl shorter than the channel
         // index.
         if (canal < 0 || canal >= refl.Length || refl[canal] == null) continue;
@@ -54,8 +54,8 @@ public static class OrbEsp {
         // stays within a byte.
         int rr = (((src >> 16) & 0xFF) * 90 + 2260) / 100;
         int rg = (((src >> 8) & 0xFF) * 90 + 2320) / 100;
-        int rb3 = ((src & 0xFF) * 90 + 2380) / 100;
-        fpx[idx] = unchecked((int)0xFF000000) | (rr << 16) | (rg << 8) | rb3;
+        int rb = ((src & 0xFF) * 90 + 2380) / 100;
+        fpx[idx] = unchecked((int)0xFF000000) | (rr << 16) | (rg << 8) | rb;
         pintados++;
       }
     using (Bitmap saida = new Bitmap(fw, fh, PixelFormat.Format32bppArgb)) {
