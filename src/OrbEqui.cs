@@ -57,7 +57,6 @@ public static class OrbEqui {
       ux0[c] = up[c][0]; uy0[c] = up[c][1]; uz0[c] = up[c][2];
       rx0[c] = rt[c][0]; ry0[c] = rt[c][1]; rz0[c] = rt[c][2];
     }
-    int NN = N;
     Parallel.For(0, H, delegate(int y) {
       double lat = Math.PI / 2 - (y + 0.5) / H * Math.PI;
       double sl = Math.Sin(lat), cl = Math.Cos(lat);
@@ -73,13 +72,13 @@ public static class OrbEqui {
         // Dividing by bestd projects onto the face plane, giving rr and uu in [-1,1].
         double rr = (vx * rx0[best] + vy * ry0[best] + vz * rz0[best]) / bestd;
         double uu = (vx * ux0[best] + vy * uy0[best] + vz * uz0[best]) / bestd;
-        double fx = (rr + 1) / 2 * (NN - 1), fy = (1 - uu) / 2 * (NN - 1);
+        double fx = (rr + 1) / 2 * (N - 1), fy = (1 - uu) / 2 * (N - 1);
         // Clamping to N-2 keeps x0+1 and y0+1 inside the face for bilinear sampling.
-        int x0 = (int)fx; if (x0 < 0) x0 = 0; if (x0 > NN - 2) x0 = NN - 2;
-        int y0 = (int)fy; if (y0 < 0) y0 = 0; if (y0 > NN - 2) y0 = NN - 2;
+        int x0 = (int)fx; if (x0 < 0) x0 = 0; if (x0 > N - 2) x0 = N - 2;
+        int y0 = (int)fy; if (y0 < 0) y0 = 0; if (y0 > N - 2) y0 = N - 2;
         double u = fx - x0, v = fy - y0;
         int[] f = px[best];
-        int p00 = f[y0 * NN + x0], p10 = f[y0 * NN + x0 + 1], p01 = f[(y0 + 1) * NN + x0], p11 = f[(y0 + 1) * NN + x0 + 1];
+        int p00 = f[y0 * N + x0], p10 = f[y0 * N + x0 + 1], p01 = f[(y0 + 1) * N + x0], p11 = f[(y0 + 1) * N + x0 + 1];
         int res = 0;
         // Only the B, G and R bytes are interpolated; alpha is forced to opaque afterwards.
         for (int sh = 0; sh <= 16; sh += 8) {
